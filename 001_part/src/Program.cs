@@ -36,11 +36,11 @@ static class Installer {
   }
   static void Link(string path, string exe) {
     // Late-bound COM through WScript.Shell and dynamic, so no interop assembly is needed.
-    dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+    dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
     dynamic link = shell.CreateShortcut(path);
     link.TargetPath = exe; link.WorkingDirectory = Path.GetDirectoryName(exe); link.IconLocation = exe + ",0"; link.Description = "ورقة 5.3.1 | مكتب المذاكرة"; link.Save();
     // Releases both COM objects once the shortcut is saved.
-    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link); System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+    foreach (object com in new object[] { link, shell }) if (System.Runtime.InteropServices.Marshal.IsComObject(com)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(com);
   }
   internal static void Install(string root, string desktop, string menu, string registry) {
     Directory.CreateDirectory(root);
