@@ -9,11 +9,8 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
